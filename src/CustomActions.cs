@@ -62,7 +62,6 @@ namespace Diagnosis.CustomAction.UnInstall
                 DirectoryInfo rootDir = new DirectoryInfo(InstallPath);
                 if (rootDir.Exists)
                 {
-                    // The same start time is written on both the start and the completed lines.
                     string nowTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     if (isLog)
                     {
@@ -71,7 +70,7 @@ namespace Diagnosis.CustomAction.UnInstall
                     UnInstall(rootDir,true);
                     if (isLog)
                     {
-                        File.AppendAllLines(logFilePath, new string[] { "UnInstall Completed " + nowTime });
+                        File.AppendAllLines(logFilePath, new string[] { "UnInstall Completed " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
                     }
                 }
             }
